@@ -36,7 +36,7 @@ public static class Program
         var logger = new ConsoleLogger();
 
         var appConfiguration = new TagManagerAppConfigurationProvider(
-            new EnvironmentContext(configuration.GetValue<EnvironmentType>("Environment")),
+            new EnvironmentContext(configuration.GetValue("Environment", EnvironmentType.Production)),
             new TestConfiguration(configuration.GetSection("TestConfiguration").Get<Dictionary<string, string>>()
                 ?? new Dictionary<string, string>()));
         var downloaderConfiguration = new DownloaderConfiguration(

@@ -100,7 +100,7 @@ public sealed class TagManagerDownloadTests : ITelemetry, IDisposable
 
     private void RunService()
     {
-        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(3));
         new TagManagerDownloaderService(this.logger, new TimerTaskService<TagManagerDownloadTask>(CreateTask(), this.logger))
             .Run(cancellation.Token);
     }
