@@ -5,10 +5,8 @@ using System.Threading;
 using QuareFen.Core.Contracts;
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.Diagnostics;
-using QuareFen.LocalStorage;
 using QuareFen.Services;
 using QuareFen.Settings;
-using MsTagManager = OfficeSuite.TagManager.MsTagManager;
 using OfficeSuiteFetch = OfficeSuite.TagManager.MsTagManager.Fetch;
 using OfficeSuiteTypes = OfficeSuite.TagManager.MsTagManager.Types;
 

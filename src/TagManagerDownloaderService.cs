@@ -1,9 +1,7 @@
 using System.Threading;
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.Services;
-using QuareFen.Telemetry;
 using QuareFen.Windows.Timing;
-using OfficeSuite.TagManager.MsTagManager.Fetch;
 
 namespace QuareFen.TagManagerDownloader.Service;
 public class TagManagerDownloaderService : IService
