@@ -53,15 +53,10 @@ namespace QuareFen.TagManagerDownloader.Service
         public void Record()
         {
             var rollout = new DockedModulesRollout(configuration.ProductRegistryPath);
-            bool isNewUser;
 
             // A null cohort means the product has not run since the rollout shipped, so nothing is
             // read or recorded.
-            if (rollout.IsNewUser is bool recorded)
-            {
-                isNewUser = recorded;
-            }
-            else
+            if (rollout.IsNewUser is not bool isNewUser)
             {
                 logger.LogInfo($"{LogPrefix} no cohort yet: the product has not been launched " +
                     "since the rollout shipped.");
