@@ -109,8 +109,7 @@ public class TagManagerDownloadTask : ITimerTask
         {
             try
             {
-                var tagManagerConfig = loader.Load(fileName);
-                return tagManagerConfig.ContainerVersionId;
+                return loader.Load(fileName).ContainerVersionId;
 
             }
             catch (Exception ex)
