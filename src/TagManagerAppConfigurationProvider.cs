@@ -32,15 +32,15 @@ public class TagManagerAppConfigurationProvider : ITagManagerAppConfigurationPro
     /// </summary>
     public int GetSyncTagManagerInMinutes()
     {
-        var defaultRecheckTimeTotalMinutes = 1440;
+        var recheckTimeInMinutes = 1440;
         if (testConfiguration.TryReadValue<string>("SyncTagManagerInMinutes", out var syncTagManagerInMinutes))
         {
             if (int.TryParse(syncTagManagerInMinutes, out var parsedMinutes))
             {
-                defaultRecheckTimeTotalMinutes = parsedMinutes;
+                recheckTimeInMinutes = parsedMinutes;
             }
         }
 
-        return defaultRecheckTimeTotalMinutes;
+        return recheckTimeInMinutes;
     }
 }
